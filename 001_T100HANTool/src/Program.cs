@@ -8,7 +8,7 @@ using Windows7.Sensors;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using T100HANTool.Properties;
-using TaichiStatusManager;
+using LogonDisplayControl;
 using System.Threading;
 using System.Diagnostics;
 using System.Management;

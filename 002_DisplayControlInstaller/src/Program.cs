@@ -12,7 +12,7 @@ namespace DisplayControlInstaller
 {
     class Program
     {
-        static readonly string _appPath = new DirectoryInfo(Environment.GetFolderPath(Environment.SpecialFolder.CommonDocuments)).Parent.FullName;
+        static string _appPath => new DirectoryInfo(Environment.GetFolderPath(Environment.SpecialFolder.CommonDocuments)).Parent.FullName;
         static readonly string _targetAppName = "T100DisplayControl";
         static readonly string _targetAppNameWithExt = _targetAppName + ".exe";
         static readonly string _installerVersion = "1.0.4";

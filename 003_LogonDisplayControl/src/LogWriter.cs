@@ -119,7 +119,15 @@ namespace LogonDisplayControl
 
         static void LogUnInitNative()
         {
-
+            // Flushes and closes the file, so that a later LOG_INIT starts again.
+            lock (GlobalVariable.gLogLock)
+            {
+                if (GlobalVariable.gLogWriter != null) GlobalVariable.gLogWriter.Flush();
+                if (GlobalVariable.gLogStream != null) GlobalVariable.gLogStream.Close();
+                GlobalVariable.gLogWriter = null;
+                GlobalVariable.gLogStream = null;
+                GlobalVariable.gInit = false;
+            }
         }
 
         public static void LOG_INFO(
@@ -355,7 +363,7 @@ namespace LogonDisplayControl
         {
             // The formatted text is used only for its directory part. The file name is built
             // separately from the machine and module names.
-            return DT.ToString("./logfiles/CommonModule/yyyyMMdd-hh-mm-ss-fff");
+            return DT.ToString("'./logfiles/CommonModule/'yyyyMMdd-hh-mm-ss-fff");
         }
 
         static int CreateLogFile()
@@ -368,7 +376,8 @@ namespace LogonDisplayControl
 
                 string strLogHeadDir = FormatDateTime(DateTime.Now);
 
-                string tmpLogDir = System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(strLogHeadDir));
+                // The folder that Logger.init names takes the place of the dated one.
+                string tmpLogDir = GlobalVariable.gLogDir != string.Empty ? GlobalVariable.gLogDir : System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(strLogHeadDir));
 
                 if(!System.IO.Directory.Exists(tmpLogDir))
                     System.IO.Directory.CreateDirectory(tmpLogDir);
