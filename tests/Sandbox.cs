@@ -20,17 +20,32 @@ namespace Tests
     /// </summary>
     public sealed class Sandbox : IDisposable
     {
-        public const string Laptop = "slate=0\ntopology=internal\norientation=0\nwidth=1280\nheight=800\nsession=7\n";
+        public static readonly string Laptop = Panel(0, "internal", 0);
         public static readonly string BinDir = Path.GetDirectoryName(typeof(Sandbox).Assembly.Location);
         public readonly string Dir = Path.Combine(Path.GetTempPath(), "t100han-" + Guid.NewGuid().ToString("N"));
         private readonly List<Process> _processes = new List<Process>();
         private readonly StringBuilder _output = new StringBuilder();
 
-        public Sandbox(string display = Laptop)
+        public Sandbox(string display = null)
         {
             Directory.CreateDirectory(Dir);
-            File.WriteAllText(DisplayFile, display);
+            File.WriteAllText(DisplayFile, display ?? Laptop);
             Environment.SetEnvironmentVariable("STUB_DISPLAY", DisplayFile);
+        }
+
+        /// <summary>
+        /// The stand-in display's file: a 1280x800 panel turned to orientation.
+        /// </summary>
+        public static string Panel(int slate, string topology, int orientation)
+        {
+            return string.Format("slate={0}\ntopology={1}\norientation={2}\nwidth={3}\nheight={4}\nsession=7\n",
+                slate, topology, orientation, orientation % 2 == 0 ? 1280 : 800, orientation % 2 == 0 ? 800 : 1280);
+        }
+
+        public void AssertPanel(int orientation)
+        {
+            string[] size = orientation % 2 == 0 ? new[] { "1280", "800" } : new[] { "800", "1280" };
+            Assert.Equal(new[] { orientation.ToString(), size[0], size[1] }, new[] { Display("orientation"), Display("width"), Display("height") });
         }
 
         public string DisplayFile => Path.Combine(Dir, "display.txt");
@@ -54,27 +69,32 @@ namespace Tests
         /// <summary>
         /// A Windows path the programs use, made under this folder both ways Mono reaches it:
         /// FileStream and File.Copy map its backslashes to slashes (MONO_IOMAP=all), the other
-        /// File and Directory calls take it as one name, which links to the same place.
+        /// File and Directory calls take it as one name, which links to the same place. A folder
+        /// is made; a file is written when fileText is given, else left to the program.
         /// </summary>
-        public string WindowsPath(string path, string fileText = null)
+        public string WindowsPath(string path, bool file = false, string fileText = null)
         {
             string mapped = Path.Combine(Dir, path.Replace('\\', '/'));
-            Directory.CreateDirectory(fileText == null ? mapped : Path.GetDirectoryName(mapped));
+            Directory.CreateDirectory(file ? Path.GetDirectoryName(mapped) : mapped);
             if (fileText != null) File.WriteAllText(mapped, fileText);
             if (path.Contains("\\")) Process.Start("ln", "-s \"" + mapped + "\" \"" + Path.Combine(Dir, path) + "\"").WaitForExit();
             return mapped;
         }
 
         /// <summary>
-        /// A copy of the program whose config sets the empty setting STRING_LOG_MODE to mode.
+        /// Starts a copy of the program whose config sets the empty STRING_LOG_MODE to mode, and
+        /// answers its log, the console or the files beside the exe, once line is in it.
         /// </summary>
-        public string CopyWithLogMode(string exe, string mode)
+        public string StartWithLogMode(string exe, string mode, string line)
         {
             string folder = WindowsPath("app");
             File.Copy(Path.Combine(BinDir, exe), Path.Combine(folder, exe));
             string config = File.ReadAllText(Path.Combine(BinDir, exe + ".config"));
             File.WriteAllText(Path.Combine(folder, exe + ".config"), config.Replace("<value />", "<value>" + mode + "</value>"));
-            return Path.Combine(folder, exe);
+            Start(Path.Combine(folder, exe));
+            Func<string> log = () => mode == "console" ? Output : ReadFiles("app", "*.LOG");
+            WaitFor(() => log().Contains(line), "the log");
+            return log();
         }
 
         /// <summary>
