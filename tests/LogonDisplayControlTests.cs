@@ -124,6 +124,28 @@ namespace Tests
         }
 
         /// <summary>
+        /// The only test that starts the Logger of this process; MONO_IOMAP=all maps the
+        /// backslash LogWriter puts between the folder and the file.
+        /// </summary>
+        [Fact]
+        public void LoggerWritesToTheFileNamedForItInAFolderItMakesUntilClosed()
+        {
+            using (var box = new Sandbox())
+            {
+                Logger.init("LOGGER_TEST", Path.Combine(box.Dir, "logs"));
+                Logger.log_info("before enable");
+                Logger.enable();
+                Logger.log_info("enabled");
+                Logger.close();
+                Logger.log_info("after close");
+                string log = box.ReadFiles("logs", "*LOGGER_TEST.LOG");
+                Assert.Contains("enabled", log);
+                Assert.DoesNotContain("before enable", log);
+                Assert.DoesNotContain("after close", log);
+            }
+        }
+
+        /// <summary>
         /// Landscape clones with the reported width and height, portrait with them swapped.
         /// </summary>
         [Theory]

@@ -119,14 +119,14 @@ namespace LogonDisplayControl
 
         static void LogUnInitNative()
         {
-            // Flushes and closes the file, so that a later LOG_INIT starts again.
+            // Flushes and closes the file. Messages logged after this are dropped, as before
+            // the file opened.
             lock (GlobalVariable.gLogLock)
             {
                 if (GlobalVariable.gLogWriter != null) GlobalVariable.gLogWriter.Flush();
                 if (GlobalVariable.gLogStream != null) GlobalVariable.gLogStream.Close();
                 GlobalVariable.gLogWriter = null;
                 GlobalVariable.gLogStream = null;
-                GlobalVariable.gInit = false;
             }
         }
 
@@ -376,7 +376,7 @@ namespace LogonDisplayControl
 
                 string strLogHeadDir = FormatDateTime(DateTime.Now);
 
-                // The folder that Logger.init names takes the place of the dated one.
+                // The folder that Logger.init names takes the place of ./logfiles/CommonModule.
                 string tmpLogDir = GlobalVariable.gLogDir != string.Empty ? GlobalVariable.gLogDir : System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(strLogHeadDir));
 
                 if(!System.IO.Directory.Exists(tmpLogDir))
