@@ -61,7 +61,7 @@ namespace Tests
         [Fact]
         public void EventsTurnThePanel()
         {
-            using (var box = new Sandbox(Sandbox.Panel(0, "internal", 0)))
+            using (var box = new Sandbox())
             using (var form = (Form)Activator.CreateInstance(FormType))
             {
                 Assert.NotEqual(IntPtr.Zero, form.Handle);

@@ -180,9 +180,8 @@ namespace Tests
 
         public static object Call(object target, string method, params object[] args)
         {
-            Type type = target as Type ?? target.GetType();
-            MethodInfo info = type.GetMethod(method, BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
-            return info.Invoke(target is Type ? null : target, args);
+            MethodInfo info = target.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic);
+            return info.Invoke(target, args);
         }
 
         public static void SetField(object target, string field, object value)
