@@ -120,12 +120,14 @@ namespace Tests
             using (var box = new Sandbox())
             {
                 Assert.Equal(mode == "file", box.StartWithLogMode(Exe, mode, "Session ID : 7").Contains("LOGONDISPLAYCONTROL_"));
+                // In console mode LOG_INIT still opens its file, under ./logfiles/CommonModule.
+                Assert.Equal(mode == "console", Directory.Exists(Path.Combine(box.Dir, "logfiles", "CommonModule")));
             }
         }
 
         /// <summary>
-        /// The only test that starts the Logger of this process; MONO_IOMAP=all maps the
-        /// backslash LogWriter puts between the folder and the file.
+        /// The only test that starts the Logger of this process, or redirects it; MONO_IOMAP=all
+        /// maps the backslash LogWriter puts between the folder and the file.
         /// </summary>
         [Fact]
         public void LoggerWritesToTheFileNamedForItInAFolderItMakesUntilClosed()
@@ -136,10 +138,14 @@ namespace Tests
                 Logger.log_info("before enable");
                 Logger.enable();
                 Logger.log_info("enabled");
+                LogWriterCommonModuleInit.log_init("REDIRECT", 0);
+                Logger.log_info("redirected");
+                typeof(Logger).Assembly.GetType("LogonDisplayControl.GlobalVariable").GetField("gInnerLogFunc").SetValue(null, null);
                 Logger.close();
                 Logger.log_info("after close");
                 string log = box.ReadFiles("logs", "*LOGGER_TEST.LOG");
                 Assert.Contains("enabled", log);
+                Assert.Contains("redirected", log);
                 Assert.DoesNotContain("before enable", log);
                 Assert.DoesNotContain("after close", log);
             }

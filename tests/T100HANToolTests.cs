@@ -43,6 +43,28 @@ namespace Tests
             }
         }
 
+        /// <summary>
+        /// Logging waits while another process holds the shared log file locked.
+        /// </summary>
+        [Fact]
+        public void SessionLogWaitsWhileAnotherProcessHoldsTheFile()
+        {
+            using (var box = new Sandbox())
+            {
+                string log = Path.Combine(box.WindowsPath(@"C:\Users\Public\T100HANDEBUG"), Environment.MachineName + "_HANGDEBUG_CONTINUM_s1.LOG");
+                using (var file = new FileStream(log, FileMode.Append, FileAccess.Write, FileShare.ReadWrite))
+                {
+                    file.WriteByte((byte)'\n');
+                    file.Flush();
+                    file.Lock(0, 1);
+                    box.Start(Exe, "s1");
+                    Thread.Sleep(3000);
+                    file.Unlock(0, 1);
+                }
+                Sandbox.WaitFor(() => box.ReadFiles(DebugFolder).Contains("Begin to initialize"), "the log");
+            }
+        }
+
         [Fact]
         public void StartInSlateModeTurnsNothing()
         {

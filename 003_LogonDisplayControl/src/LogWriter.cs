@@ -43,7 +43,7 @@ namespace LogonDisplayControl
 
     public partial class LowLevelLogInterface
     {
-        static void LogInfoNative(
+        internal static void LogInfoNative(
             [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.LPStr)]string pModuleName, 
             [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.LPStr)]string pMessage, 
             [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.LPStr)]string pSourceFile, 
@@ -70,7 +70,7 @@ namespace LogonDisplayControl
             }
         }
 
-        static void LogErrorNative(
+        internal static void LogErrorNative(
             [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.LPStr)]string pModuleName,
             [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.LPStr)]string pMessage,
             [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.LPStr)]string pSourceFile,
@@ -191,9 +191,9 @@ namespace LogonDisplayControl
     {
         public static bool log_init(string modulefname)
         {
-            // Passes gModuleName rather than the argument, and always uses console mode. Returns
-            // true when LOG_INIT gives 0, which includes an already initialized logger.
-            return LowLevelLogInterface.LOG_INIT(GlobalVariable.gModuleName, LogMode.MODE_CONSOLE, 0) == 0 ? true : false;
+            // Always uses console mode. Returns true when LOG_INIT gives 0, which includes an
+            // already initialized logger.
+            return LowLevelLogInterface.LOG_INIT(modulefname, LogMode.MODE_CONSOLE, 0) == 0 ? true : false;
         }
 
         public static void log_info(string strMessage, [System.Runtime.CompilerServices.CallerMemberName]string strMethod = "", [System.Runtime.CompilerServices.CallerFilePath] string strFile = "", [System.Runtime.CompilerServices.CallerLineNumber] int nLineNumber = 0)
@@ -231,15 +231,16 @@ namespace LogonDisplayControl
 
         private static void InnerLogFunc(int lineNumber, string modulefile, int errorCode, string funcName, string message)
         {
-            // An error code of 0 is logged as info, and any other value as an error. funcName and
-            // modulefile fill the caller-info parameters explicitly.
+            // An error code of 0 is logged as info, and any other value as an error. The native
+            // writers are called directly, since LOG_INFO and LOG_ERROR would hand the message
+            // back here.
             if (errorCode == 0)
             {
-                LogWriter<LogWriterCommonModuleInit>.log_info(message, funcName, modulefile, lineNumber);
+                LowLevelLogInterface.LogInfoNative(GlobalVariable.gModuleName, message, modulefile, funcName, lineNumber);
             }
             else
             {
-                LogWriter<LogWriterCommonModuleInit>.log_error(message, errorCode, funcName, lineNumber, modulefile);
+                LowLevelLogInterface.LogErrorNative(GlobalVariable.gModuleName, message, modulefile, funcName, lineNumber, errorCode);
             }
         }
     }
@@ -307,9 +308,14 @@ namespace LogonDisplayControl
                 if(GlobalVariable.gLogStream == null) return;
 
                 // Unlock must use the same offset and length as Lock, so the length is captured
-                // once before writing.
+                // once before writing. While another process holds the range, Lock throws a lock
+                // violation, so this waits for that writer to unlock.
                 long lockedLength = GlobalVariable.gLogStream.Length;
-                GlobalVariable.gLogStream.Lock(0, lockedLength);
+                while (true)
+                {
+                    try { GlobalVariable.gLogStream.Lock(0, lockedLength); break; }
+                    catch (IOException e) when (e.HResult == unchecked((int)0x80070021)) { Thread.Sleep(10); }
+                }
                 {
                     // A new writer wraps the shared stream for each message. It is flushed but not
                     // disposed, because disposing it would close gLogStream.

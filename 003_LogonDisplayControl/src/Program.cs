@@ -38,9 +38,9 @@ namespace LogonDisplayControl
             }
 
 
-            // The key is opened for writing even though only one value is read. If it cannot be
-            // opened, or ForceLogEnabled is missing or not a DWORD, forced logging stays off.
-            Microsoft.Win32.RegistryKey key = registryKey.OpenSubKey(registry_path, true);
+            // The key is opened read-only, as only one value is read. If it cannot be opened, or
+            // ForceLogEnabled is missing or not a DWORD, forced logging stays off.
+            Microsoft.Win32.RegistryKey key = registryKey.OpenSubKey(registry_path);
 
             if (key == null)
             {
@@ -508,8 +508,9 @@ namespace LogonDisplayControl
                 int count = 0;
                 try
                 {
-                    ManagementObjectSearcher monitorList = new ManagementObjectSearcher("select DeviceID , Status from Win32_PnPEntity where service=\"monitor\"");
-                    foreach (ManagementObject managementObject in monitorList.Get())
+                    using (ManagementObjectSearcher monitorList = new ManagementObjectSearcher("select DeviceID , Status from Win32_PnPEntity where service=\"monitor\""))
+                    using (ManagementObjectCollection monitors = monitorList.Get())
+                    foreach (ManagementObject managementObject in monitors)
                     {
                         // Only monitor devices whose Status is "OK" are counted. An exception,
                         // including a null Status, ends the loop and returns the count reached so
@@ -605,8 +606,7 @@ namespace LogonDisplayControl
             {
                 LogWriter<LogonDisplayControlForm>.log_info("enter", System.Reflection.MethodInfo.GetCurrentMethod().Name);
 
-                // PowerModeChanged is not removed here. A resume after close could still start
-                // AdjustScreen through the static SystemEvents handler list.
+                SystemEvents.PowerModeChanged -= SystemEvents_PowerModeChanged;
                 SystemEvents.DisplaySettingsChanged -= this.SystemEvents_DisplaySettingsChanged;
                 SystemEvents.SessionSwitch -= SystemEvents_SessionSwitch;
                 LogWriter<LogonDisplayControlForm>.log_info("quit", System.Reflection.MethodInfo.GetCurrentMethod().Name);
