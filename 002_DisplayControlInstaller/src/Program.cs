@@ -39,13 +39,13 @@ namespace DisplayControlInstaller
                 Console.WriteLine("Enter version install");
                 write_provider_reg();
                 copy_credentialProviderData();
-                Match match = Regex.Match(args[0], _pattern);
+                Match match = Regex.Match(args[0], _pattern, RegexOptions.IgnoreCase);
                 string productVersion = match.Groups[_version].Value;
 
                 write_installer_reg(productVersion);
 
                 // The service is stopped before it is re-registered so its executable is not held
-                // open during installation. Every failure here is swallowed, including a missing
+                // open during installation. Every failure to stop is swallowed, including a missing
                 // service on a first install.
                 StopService("BRIVERIAScreenAdjustService", 10000);
                 try
@@ -54,11 +54,11 @@ namespace DisplayControlInstaller
                     // The service executable is looked up next to this installer's assembly, not
                     // in the current directory that the libraries are copied from.
                     scrArgs[0] = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location) + "\\BRIVERIAScreenAdjustService.exe";
-                    // If installation throws, the error is dropped and the service is still
+                    // If installation throws, the error is printed and the service is still
                     // started below.
                     ManagedInstallerClass.InstallHelper(scrArgs);
                 }
-                catch { }
+                catch (Exception ex) { Console.WriteLine(ex.Message); }
 
                 StartService("BRIVERIAScreenAdjustService", 10000);
 
@@ -84,7 +84,7 @@ namespace DisplayControlInstaller
                     scrArgs[0] = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location) + "\\BRIVERIAScreenAdjustService.exe";
                     ManagedInstallerClass.InstallHelper(scrArgs);
                 }
-                catch { }
+                catch (Exception ex) { Console.WriteLine(ex.Message); }
 
                 StartService("BRIVERIAScreenAdjustService", 10000); 
             }
@@ -101,7 +101,7 @@ namespace DisplayControlInstaller
                     scrArgs[1] = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location) + "\\BRIVERIAScreenAdjustService.exe";
                     ManagedInstallerClass.InstallHelper(scrArgs);
                 }
-                catch { }
+                catch (Exception ex) { Console.WriteLine(ex.Message); }
                 delete_provider_reg();
                 delete_installer_reg();
 
@@ -300,8 +300,9 @@ namespace DisplayControlInstaller
                 {
                     // Write access is needed for DeleteSubKeyTree. That call also removes every
                     // subkey under the provider's GUID.
+                    key2.Close();
                     key2 = rootKey.OpenSubKey(subkeyRelativePath, true); // open subkey with writing rights
-                    key2.DeleteSubKeyTree(keyName);
+                    using (key2) key2.DeleteSubKeyTree(keyName);
                 }
             }
             catch (Exception ex)
@@ -326,7 +327,7 @@ namespace DisplayControlInstaller
                 }
 
                 // An empty value name writes the key's default value.
-                key2.SetValue(scalarValueKey, value);
+                using (key2) key2.SetValue(scalarValueKey, value);
             }
             catch (Exception)
             {
@@ -338,7 +339,7 @@ namespace DisplayControlInstaller
         //啟動服務
         public static void StartService(string serviceName, int timeoutMilliseconds)
         {
-            ServiceController service = new ServiceController(serviceName);
+            using (ServiceController service = new ServiceController(serviceName))
             try
             {
                 TimeSpan timeout = TimeSpan.FromMilliseconds(timeoutMilliseconds);
@@ -358,13 +359,15 @@ namespace DisplayControlInstaller
         {
             try
             {
-                ServiceController service = new ServiceController(serviceName);
-                TimeSpan timeout = TimeSpan.FromMilliseconds(timeoutMilliseconds);
+                using (ServiceController service = new ServiceController(serviceName))
+                {
+                    TimeSpan timeout = TimeSpan.FromMilliseconds(timeoutMilliseconds);
 
-                service.Stop();
-                // Stopping a service that is missing or already stopped throws, and the exception
-                // is swallowed, so callers can stop unconditionally.
-                service.WaitForStatus(ServiceControllerStatus.Stopped, timeout);
+                    service.Stop();
+                    // Stopping a service that is missing or already stopped throws, and the
+                    // exception is swallowed, so callers can stop unconditionally.
+                    service.WaitForStatus(ServiceControllerStatus.Stopped, timeout);
+                }
             }
             catch
             {
