@@ -541,8 +541,9 @@ namespace T100HANTool
                 const string sqlStr = "select DeviceID , Status from Win32_PnPEntity where service=\"monitor\"";
                 try
                 {
-                    ManagementObjectSearcher management = new ManagementObjectSearcher(sqlStr);
-                    foreach (ManagementObject mo in management.Get())
+                    using (ManagementObjectSearcher management = new ManagementObjectSearcher(sqlStr))
+                    using (ManagementObjectCollection monitors = management.Get())
+                    foreach (ManagementObject mo in monitors)
                     {
                         // Only devices with Status "OK" are counted. A missing Status property
                         // throws and ends the count with what was counted so far, or 0 if nothing
@@ -689,6 +690,7 @@ namespace T100HANTool
             {
                 LogWriter<ContinuumAdjust>.log_info("enter", "OnClosed");
                 SystemEvents.DisplaySettingsChanged -= SystemEvents_DisplaySettingsChanged;
+                SystemEvents.SessionSwitch -= SystemEvents_SessionSwitch;
                 LogWriter<ContinuumAdjust>.log_info("end", "OnClosed");
                 base.OnClosed(e);
             }
@@ -1022,14 +1024,16 @@ namespace T100HANTool
                             if (mConnect.InstanceName.Contains('_')) // MS problems.. not DISPLAY\XYZ_TMS0001 but DISPLAY\XYZ_TMS
                                 DisplayInstanceName = mConnect.InstanceName.Substring(0, mConnect.InstanceName.LastIndexOf('_'));
                             mConnect.DisplayInstanceName = DisplayInstanceName;
-                            RegistryKey hklm = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
-                            RegistryKey regInfo = hklm.OpenSubKey(@"SYSTEM\CurrentControlSet\Enum\" + DisplayInstanceName);
-                            // A missing registry key or missing value throws here, and that
-                            // exception reaches the caller.
-                            string Driver = regInfo.GetValue("Driver").ToString();
-                            string HardwareID = (regInfo.GetValue("HardwareID") as string[])[0];
+                            using (RegistryKey hklm = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
+                            using (RegistryKey regInfo = hklm.OpenSubKey(@"SYSTEM\CurrentControlSet\Enum\" + DisplayInstanceName))
+                            {
+                                // A missing registry key or missing value throws here, and that
+                                // exception reaches the caller.
+                                string Driver = regInfo.GetValue("Driver").ToString();
+                                string HardwareID = (regInfo.GetValue("HardwareID") as string[])[0];
 
-                            mConnect.DriverPath = HardwareID + @"\" + Driver;
+                                mConnect.DriverPath = HardwareID + @"\" + Driver;
+                            }
                             mConnect.VideoOutputTechnology = long.Parse(screen["VideoOutputTechnology"].ToString());
                             mConnectList.Add(mConnect);
                         }
