@@ -250,18 +250,18 @@ namespace DisplayControlInstaller
         public static bool write_provider_reg()
         {
             bool result = false;
-            string path1 = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Authentication\Credential Providers\" + "{" + _displayControlGuid.ToString() + "}";
+            string providerKeyPath = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Authentication\Credential Providers\" + "{" + _displayControlGuid.ToString() + "}";
             // The steps are chained, so the first failed write stops the rest and the method
             // returns false. Main ignores this result.
-            if (set_registry_value(Registry.LocalMachine, path1, "", _displayControlModuleName))
+            if (set_registry_value(Registry.LocalMachine, providerKeyPath, "", _displayControlModuleName))
             {
-                string path2 = @"CLSID\" + "{" + _displayControlGuid.ToString() + "}";
-                if (set_registry_value(Registry.ClassesRoot, path2, "", _displayControlModuleName))
+                string clsidKeyPath = @"CLSID\" + "{" + _displayControlGuid.ToString() + "}";
+                if (set_registry_value(Registry.ClassesRoot, clsidKeyPath, "", _displayControlModuleName))
                 {
-                    string path3 = @"CLSID\" + "{" + _displayControlGuid.ToString() + "}\\InprocServer32";
+                    string inprocServerKeyPath = @"CLSID\" + "{" + _displayControlGuid.ToString() + "}\\InprocServer32";
                     // Only the bare DLL name is registered, so it has to be found on the DLL
                     // search path. This is why the libraries are copied into System32.
-                    if (set_registry_value(Registry.ClassesRoot, path3, "", _displayControlModuleName + ".dll") && set_registry_value(Registry.ClassesRoot, path3, @"ThreadingModel", @"Apartment"))
+                    if (set_registry_value(Registry.ClassesRoot, inprocServerKeyPath, "", _displayControlModuleName + ".dll") && set_registry_value(Registry.ClassesRoot, inprocServerKeyPath, @"ThreadingModel", @"Apartment"))
                     {
                         result = true;
                     }
@@ -292,17 +292,17 @@ namespace DisplayControlInstaller
             bool result = true;
             try
             {
-                RegistryKey key2;
+                RegistryKey key;
                 // The parent is first opened read-only to check that it exists. A missing parent
                 // counts as success and returns true.
-                key2 = rootKey.OpenSubKey(subkeyRelativePath);
-                if (key2 != null)
+                key = rootKey.OpenSubKey(subkeyRelativePath);
+                if (key != null)
                 {
                     // Write access is needed for DeleteSubKeyTree. That call also removes every
                     // subkey under the provider's GUID.
-                    key2.Close();
-                    key2 = rootKey.OpenSubKey(subkeyRelativePath, true); // open subkey with writing rights
-                    using (key2) key2.DeleteSubKeyTree(keyName);
+                    key.Close();
+                    key = rootKey.OpenSubKey(subkeyRelativePath, true); // open subkey with writing rights
+                    using (key) key.DeleteSubKeyTree(keyName);
                 }
             }
             catch (Exception ex)
@@ -318,16 +318,16 @@ namespace DisplayControlInstaller
             bool bresult = true;
             try
             {
-                RegistryKey key2;
-                key2 = rootKey.OpenSubKey(subkeyRelativePath, true);
-                if (key2 == null)
+                RegistryKey key;
+                key = rootKey.OpenSubKey(subkeyRelativePath, true);
+                if (key == null)
                 {
                     // CreateSubKey also creates any missing intermediate keys along the path.
-                    key2 = rootKey.CreateSubKey(subkeyRelativePath);
+                    key = rootKey.CreateSubKey(subkeyRelativePath);
                 }
 
                 // An empty value name writes the key's default value.
-                using (key2) key2.SetValue(scalarValueKey, value);
+                using (key) key.SetValue(scalarValueKey, value);
             }
             catch (Exception)
             {

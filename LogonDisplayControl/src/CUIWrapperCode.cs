@@ -19,7 +19,7 @@ namespace LogonDisplayControl
         /// Static fields initialize in text order, but _curWrapperDllPath is a const and is already
         /// set here. The result is the DLL path beside the executable.
         /// </summary>
-        static readonly string temp = System.IO.Path.Combine(_exeFolderPath, _curWrapperDllPath);
+        static readonly string _curWrapperDllFullPath = System.IO.Path.Combine(_exeFolderPath, _curWrapperDllPath);
 
         /// <summary>
         /// These codes are compared with the dwOrientation the library reports. A value outside
@@ -159,7 +159,7 @@ namespace LogonDisplayControl
                                     }
                                     else
                                     {
-                                        LogWriter<System.Runtime.InteropServices.CurrencyWrapper>.log_info("SetCloneByHandle failed", "setCloneByCUI");
+                                        LogWriter<CUIWrapperCode>.log_info("SetCloneByHandle failed", "setCloneByCUI");
                                     }
 
                                     break;
@@ -168,10 +168,10 @@ namespace LogonDisplayControl
                                     // Portrait passes the reported values swapped. For example,
                                     // dwHzRes 800 and dwVtRes 1280 are sent as width 1280 and
                                     // height 800.
-                                    uint primaryHeight1 = systemConfigData.PriDispCfg.Resolution.dwVtRes;
-                                    uint primaryWidth1 = systemConfigData.PriDispCfg.Resolution.dwHzRes;
+                                    uint portraitHeight = systemConfigData.PriDispCfg.Resolution.dwVtRes;
+                                    uint portraitWidth = systemConfigData.PriDispCfg.Resolution.dwHzRes;
 
-                                    isSuccess = CUIWrapperCode.SetCloneByHandle(cuiWrapperHandle, (int)primaryHeight1, (int)primaryWidth1, T100_ORIENTATON_LANDSCAPE_FLIPPED, T100_ORIENTATON_PORTAIT);
+                                    isSuccess = CUIWrapperCode.SetCloneByHandle(cuiWrapperHandle, (int)portraitHeight, (int)portraitWidth, T100_ORIENTATON_LANDSCAPE_FLIPPED, T100_ORIENTATON_PORTAIT);
 
                                     if (isSuccess)
                                     {
@@ -181,7 +181,7 @@ namespace LogonDisplayControl
                                     }
                                     else
                                     {
-                                        LogWriter<System.Runtime.InteropServices.CurrencyWrapper>.log_info("SetCloneByHandle failed", "setCloneByCUI");
+                                        LogWriter<CUIWrapperCode>.log_info("SetCloneByHandle failed", "setCloneByCUI");
                                     }
 
                                     break;

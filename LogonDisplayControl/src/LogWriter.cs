@@ -320,40 +320,40 @@ namespace LogonDisplayControl
                     // A new writer wraps the shared stream for each message. It is flushed but not
                     // disposed, because disposing it would close gLogStream.
                     GlobalVariable.gLogWriter = new StreamWriter(GlobalVariable.gLogStream);
-                    string strTmp = string.Empty;
+                    string strLine = string.Empty;
 
                     // A flag of 0 turns on every part, otherwise each bit enables one part. Flag
                     // 10 (Machine | Time) writes the machine prefix and the time, with no thread,
                     // file or level.
                     if(GlobalVariable.gFlag == 0 || (GlobalVariable.gFlag & StackControllableFlag.Machine) > 0)
                     {
-                        strTmp += String.Format("[{0}]", machinesinfo);
+                        strLine += String.Format("[{0}]", machinesinfo);
                     }
 
                     if(GlobalVariable.gFlag == 0 || (GlobalVariable.gFlag & StackControllableFlag.Thread) > 0)
                     {
-                        strTmp += String.Format("[{0}]", threadsinfo);
+                        strLine += String.Format("[{0}]", threadsinfo);
                     }
 
                     if (GlobalVariable.gFlag == 0
                         || ((GlobalVariable.gFlag & StackControllableFlag.PrintFileName) > 0)
                         || ((GlobalVariable.gFlag & StackControllableFlag.PrintFilePath) > 0))
                     {
-                        strTmp += "[" + filesinfo + "]";
+                        strLine += "[" + filesinfo + "]";
                     }
 
                     if(GlobalVariable.gFlag == 0 || (GlobalVariable.gFlag & StackControllableFlag.Level) > 0)
                     {
-                        strTmp += "[INFO]";
+                        strLine += "[INFO]";
                     }
                     
                     if(GlobalVariable.gFlag == 0 || (GlobalVariable.gFlag & StackControllableFlag.Time) > 0)
                     {
-                        strTmp += String.Format("{0}", DateTime.Now.ToString("[yyyy/MM/dd HH:mm:ss.fff]: "));
+                        strLine += String.Format("{0}", DateTime.Now.ToString("[yyyy/MM/dd HH:mm:ss.fff]: "));
                     }
-                    strTmp += string.Format("{0}{1}", strMessage, StackControllableFlag.LF);
+                    strLine += string.Format("{0}{1}", strMessage, StackControllableFlag.LF);
 
-                    GlobalVariable.gLogWriter.Write(strTmp);
+                    GlobalVariable.gLogWriter.Write(strLine);
                     GlobalVariable.gLogWriter.Flush();
                 }
 

@@ -146,7 +146,7 @@ namespace T100HANTool
 
             #region singleton Instance && run in thread
 
-            public static bool ShowLogArgu = File.Exists(@"C:\Users\Public\ContinuumAdjust\showlog.txt");
+            public static bool ShowLogEnabled = File.Exists(@"C:\Users\Public\ContinuumAdjust\showlog.txt");
             static ContinuumAdjust mInstance = null;
 
             public static void Start()
@@ -685,7 +685,7 @@ namespace T100HANTool
 
             #endregion
 
-            #region unknown logic
+            #region release the system events
             protected override void OnClosed(EventArgs e)
             {
                 LogWriter<ContinuumAdjust>.log_info("enter", "OnClosed");
@@ -707,7 +707,7 @@ namespace T100HANTool
             {
                 // Logging happens only if showlog.txt existed when the class first loaded.
                 // Creating the file later has no effect until a restart.
-                if (ShowLogArgu)
+                if (ShowLogEnabled)
                 {
                     string path = @"C:\Users\Public\ContinuumAdjust";
                     try
@@ -952,9 +952,9 @@ namespace T100HANTool
             #region // 獲取螢幕裝置清單.
             public static List<DISPLAY_DEVICE> GetDisplay_DeviceList()
             {
-                DISPLAY_DEVICE mConvert = new DISPLAY_DEVICE();
+                DISPLAY_DEVICE mDisplayDevice = new DISPLAY_DEVICE();
                 List<DISPLAY_DEVICE> mDisplayDeviceCollection = new List<DISPLAY_DEVICE>();
-                mConvert.cb = Marshal.SizeOf(mConvert);
+                mDisplayDevice.cb = Marshal.SizeOf(mDisplayDevice);
                 int Device_Index = 0;
 
                 bool bMoreDevice = true;
@@ -964,31 +964,31 @@ namespace T100HANTool
                 // to it.
                 while (bMoreDevice && retry != false)
                 {
-                    bMoreDevice = EnumDisplayDevices(null, Device_Index, ref mConvert, 0);
+                    bMoreDevice = EnumDisplayDevices(null, Device_Index, ref mDisplayDevice, 0);
 
                     if (bMoreDevice)
                     {
                         DEVMODE mode = NewDevMode();
-                        if (EnumDisplaySettings(mConvert.DeviceName, (int)DEVMODE_SETTINGS.ENUM_CURRENT_SETTINGS, ref mode) == 0)
+                        if (EnumDisplaySettings(mDisplayDevice.DeviceName, (int)DEVMODE_SETTINGS.ENUM_CURRENT_SETTINGS, ref mode) == 0)
                         {
                             // failed to get settings
                         }
                         else
                         {
-                            string lastDeviceName = mConvert.DeviceName;
+                            string lastDeviceName = mDisplayDevice.DeviceName;
 
                             // The struct must be cleared and cb set again before each call,
                             // because EnumDisplayDevices reads cb to know the struct size.
-                            mConvert = new DISPLAY_DEVICE();
-                            mConvert.cb = Marshal.SizeOf(mConvert);
+                            mDisplayDevice = new DISPLAY_DEVICE();
+                            mDisplayDevice.cb = Marshal.SizeOf(mDisplayDevice);
                             int DevNum = 0;
-                            while (retry && EnumDisplayDevices(lastDeviceName, DevNum, ref mConvert, 0))
+                            while (retry && EnumDisplayDevices(lastDeviceName, DevNum, ref mDisplayDevice, 0))
                             {
                                 try
                                 {
-                                    mDisplayDeviceCollection.Add(mConvert); // 顯示執行裝置
-                                    mConvert = new DISPLAY_DEVICE();
-                                    mConvert.cb = Marshal.SizeOf(mConvert);
+                                    mDisplayDeviceCollection.Add(mDisplayDevice); // 顯示執行裝置
+                                    mDisplayDevice = new DISPLAY_DEVICE();
+                                    mDisplayDevice.cb = Marshal.SizeOf(mDisplayDevice);
                                     DevNum++;
                                 }
                                 catch { retry = false; }
