@@ -66,7 +66,7 @@ namespace DisplayControlInstaller
                 // exits.
                 System.Threading.Thread.Sleep(3000);
             }
-            else if (arg0_lower.ToLower() == "-install")
+            else if (arg0_lower == "-install")
             {
                 Console.WriteLine("enter install without version");
 

@@ -133,8 +133,7 @@ namespace LogonDisplayControl
                             // after the read reported success.
                             IGFX_SYSTEM_CONFIG_DATA systemConfigData = (IGFX_SYSTEM_CONFIG_DATA)Marshal.PtrToStructure(bufferForSystemConfigData.ConfigDataBuffer, typeof(IGFX_SYSTEM_CONFIG_DATA));
 
-                            string temp = string.Format("Current Orientation is {0}", systemConfigData.PriDispCfg.dwOrientation);
-                            LogWriter<CUIWrapperCode>.log_info(temp, "setCloneByCUI");
+                            LogWriter<CUIWrapperCode>.log_info(string.Format("Current Orientation is {0}", systemConfigData.PriDispCfg.dwOrientation), "setCloneByCUI");
 
                             switch (systemConfigData.PriDispCfg.dwOrientation)
                             {
@@ -233,7 +232,7 @@ namespace LogonDisplayControl
             int cb = Marshal.SizeOf(typeof(IGFX_SYSTEM_CONFIG_DATA));
 
             // AllocHGlobal throws on failure instead of returning zero. The block is not zeroed.
-            _configDataBuffer = (IntPtr)Marshal.AllocHGlobal(Marshal.SizeOf(typeof(IGFX_SYSTEM_CONFIG_DATA)));
+            _configDataBuffer = Marshal.AllocHGlobal(cb);
         }
 
         /// <summary>

@@ -50,23 +50,18 @@ namespace LogonDisplayControl
             [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.LPStr)]string pFun, 
             int nLine)
         {
-            var moduleName = pModuleName;
-            string message = pMessage;
             // Null file and function become empty strings. Module name and message pass through as
             // given.
             if (pSourceFile == null) pSourceFile = string.Empty;
             if (pFun == null) pFun = string.Empty;
-            string sourceFile = pSourceFile;
-            string function = pFun;
-            int lineNumber = nLine;
 
             if (GlobalVariable.gMode == LogMode.MODE_CONSOLE)
             {
-                LogToConsole(moduleName, message, sourceFile, function, lineNumber);
+                LogToConsole(pModuleName, pMessage, pSourceFile, pFun, nLine);
             }
             else
             {
-                LogToFile(moduleName, message, sourceFile, function, lineNumber);
+                LogToFile(pModuleName, pMessage, pSourceFile, pFun, nLine);
             }
         }
 
@@ -78,25 +73,20 @@ namespace LogonDisplayControl
             int nLine,
             int errorCode)
         {
-            string moduleName = pModuleName;
-            string message = pMessage;
             if (pSourceFile == null) pSourceFile = string.Empty;
-            string sourceFile = pSourceFile;
             if (pFun == null) pFun = string.Empty;
-            string function = pFun;
-            int lineNumber = nLine;
         
             // The code is appended as text, for example "open failed errorCode = 5". The level tag
             // written to the file stays INFO.
-            message += string.Format(" errorCode = {0}", errorCode);
+            pMessage += string.Format(" errorCode = {0}", errorCode);
 
             if (GlobalVariable.gMode == LogMode.MODE_CONSOLE)
             {
-                LogToConsole(moduleName, message, sourceFile, function, lineNumber);
+                LogToConsole(pModuleName, pMessage, pSourceFile, pFun, nLine);
             }
             else
             {
-                LogToFile(moduleName, message, sourceFile, function, lineNumber);
+                LogToFile(pModuleName, pMessage, pSourceFile, pFun, nLine);
             }
         }
 
@@ -193,7 +183,7 @@ namespace LogonDisplayControl
         {
             // Always uses console mode. Returns true when LOG_INIT gives 0, which includes an
             // already initialized logger.
-            return LowLevelLogInterface.LOG_INIT(modulefname, LogMode.MODE_CONSOLE, 0) == 0 ? true : false;
+            return LowLevelLogInterface.LOG_INIT(modulefname, LogMode.MODE_CONSOLE, 0) == 0;
         }
 
         public static void log_info(string strMessage, [System.Runtime.CompilerServices.CallerMemberName]string strMethod = "", [System.Runtime.CompilerServices.CallerFilePath] string strFile = "", [System.Runtime.CompilerServices.CallerLineNumber] int nLineNumber = 0)
@@ -253,13 +243,9 @@ namespace LogonDisplayControl
         /// </summary>
         static void LogCallerInfoString(ref string machinesinfo, ref string threadsinfo, ref string filesinfo, int line, [System.Runtime.CompilerServices.CallerMemberName]string method = "")
         {
-            string machineName = Environment.MachineName;
+            machinesinfo = Environment.MachineName + "_" + GlobalVariable.gModuleName;
 
-            string fileName = machineName + "_" + GlobalVariable.gModuleName;
-            machinesinfo = fileName;
-
-            string threadName = String.Format("th_{0}_{1}_{2}", System.Diagnostics.Process.GetCurrentProcess().Id, Thread.CurrentThread.ManagedThreadId, System.Globalization.CultureInfo.CurrentCulture.LCID);
-            threadsinfo = threadName;
+            threadsinfo = String.Format("th_{0}_{1}_{2}", System.Diagnostics.Process.GetCurrentProcess().Id, Thread.CurrentThread.ManagedThreadId, System.Globalization.CultureInfo.CurrentCulture.LCID);
 
             string strFile = string.Empty;
             // Both branches use the module name, not the caller's source file. Method "Run",
@@ -276,8 +262,6 @@ namespace LogonDisplayControl
         static void LogToConsole(string strModuleName, string strMessage, string strFile, string strMethod, int nLine)
         {
             string strFmt = "\n[INFO]{0}[{1}] [{2}] :{3}";
-
-            string moduleName = System.IO.Path.GetFileNameWithoutExtension(strFile);
 
             Console.WriteLine(string.Format(strFmt, strModuleName, System.Diagnostics.Process.GetCurrentProcess().Id,
                 Thread.CurrentThread.ManagedThreadId, strMessage));
@@ -349,7 +333,7 @@ namespace LogonDisplayControl
                     
                     if(GlobalVariable.gFlag == 0 || (GlobalVariable.gFlag & StackControllableFlag.Time) > 0)
                     {
-                        strLine += String.Format("{0}", DateTime.Now.ToString("[yyyy/MM/dd HH:mm:ss.fff]: "));
+                        strLine += DateTime.Now.ToString("[yyyy/MM/dd HH:mm:ss.fff]: ");
                     }
                     strLine += string.Format("{0}{1}", strMessage, StackControllableFlag.LF);
 
@@ -376,10 +360,6 @@ namespace LogonDisplayControl
         {
             try
             {
-                System.Globalization.DateTimeFormatInfo dtFormat = new System.Globalization.DateTimeFormatInfo();
-                string cp = System.IO.Directory.GetCurrentDirectory();
-                String[] strDir = cp.Split('\\');
-
                 string strLogHeadDir = FormatDateTime(DateTime.Now);
 
                 // The folder that Logger.init names takes the place of ./logfiles/CommonModule.
@@ -400,8 +380,6 @@ namespace LogonDisplayControl
             }
             catch (System.Exception exception)
             {
-                string exeMessage = exception.Message;;
-
                 // If the FileStream constructor throws, gLogStream keeps its earlier value. File
                 // logging then stays silent.
                 if(GlobalVariable.gLogStream != null)

@@ -566,9 +566,9 @@ namespace T100HANTool
             {
                 int setDisplaySettingResult = -1;
                 WinApi.DEVMODE mode = new WinApi.DEVMODE();
-                // Mode number -1 is ENUM_CURRENT_SETTINGS, and a null device means the display
-                // device the calling thread runs on, so only that one screen is read and changed.
-                if (WinApi.User_32.EnumDisplaySettings(null, -1, ref mode) != 0)
+                // A null device means the display device the calling thread runs on, so only that
+                // one screen is read and changed.
+                if (WinApi.User_32.EnumDisplaySettings(null, WinApi.DEVMODE.ENUM_CURRENT_SETTINGS, ref mode) != 0)
                 {
                     if(mode.dmDisplayOrientation != rotate)
                     {
